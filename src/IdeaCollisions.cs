@@ -3,6 +3,10 @@ using System.IO;
 
 namespace Toolbox.Core;
 
+public sealed record CollisionQuote(int Line, string Text);
+public sealed record IdeaCollision(CollisionQuote First, CollisionQuote Second, IReadOnlyList<string> SharedTerms);
+public sealed record CollisionReport(IReadOnlyList<IdeaCollision> Connections, IReadOnlyList<IdeaCollision> WeakLinks);
+
 public static partial class IdeaCollisions
 {
     public const string ModuleId = "idea-collisions", Marker = "--- SECOND TEXT ---", DemoFile = "idea-collisions-demo.txt";

@@ -3,6 +3,9 @@ using Toolbox.Core;
 
 namespace Toolbox.Core;
 
+/// <summary>One sentence and the 1-based input line it comes from.</summary>
+public sealed record MemoryQuote(int Line, string Text);
+
 /// <summary>One comparison between a recall detail and the source note.</summary>
 /// <param name="Verdict">Grounded, contradicted, or uncertain judgment.</param>
 /// <param name="Recall">Detail from the memory.</param>
