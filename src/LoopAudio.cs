@@ -131,8 +131,8 @@ public sealed class LoopAudio(int rate, int channels, float[] samples)
         {
             double position = (double)i * rate / targetRate;
             int frame = (int)position;
-            double next = frame + 1 < Frames ? Average(frame + 1) : Average(frame);
-            result[i] = (float)(Average(frame) + (next - Average(frame)) * (position - frame));
+            double current = Average(frame), next = frame + 1 < Frames ? Average(frame + 1) : current;
+            result[i] = (float)(current + (next - current) * (position - frame));
         }
         return new LoopAudio(targetRate, 1, result);
 

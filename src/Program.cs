@@ -17,6 +17,7 @@ const string Usage = """
     """;
 string data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Toolbox");
 string starter = Path.Combine(AppContext.BaseDirectory, "starter");
+string receipts = Path.Combine(data, "receipts");
 
 try
 {
@@ -39,16 +40,16 @@ try
             await RunModule(args[1], args[2..]);
             return 0;
         case "move" when args.Length >= 3 && args.Length % 2 == 1:
-            FileJobs jobs = new(Path.Combine(data, "receipts"));
+            FileJobs jobs = new(receipts);
             // Paths are resolved against the current folder, as FileJobs takes fully qualified ones.
             MoveProposal[] proposals = [.. Enumerable.Range(0, args.Length / 2).Select(index => new MoveProposal(Path.GetFullPath(args[index * 2 + 1]), Path.GetFullPath(args[index * 2 + 2])))];
             PrintReceipt(jobs.Apply(jobs.Preview(proposals)), false);
             return 0;
         case "undo" when args.Length == 2:
-            PrintReceipt(new FileJobs(Path.Combine(data, "receipts")).Undo(args[1]), false);
+            PrintReceipt(new FileJobs(receipts).Undo(args[1]), false);
             return 0;
         case "recover" when args.Length == 1:
-            foreach (FileReceipt receipt in new FileJobs(Path.Combine(data, "receipts")).Recover()) PrintReceipt(receipt, true);
+            foreach (FileReceipt receipt in new FileJobs(receipts).Recover()) PrintReceipt(receipt, true);
             return 0;
         case "update" when args.Length is 4 or 5:
             await Update(args[1], args[2], args[3], args.Length == 5 ? args[4] : null);

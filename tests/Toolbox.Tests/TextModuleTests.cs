@@ -76,6 +76,21 @@ public sealed class TextModuleTests
     }
 
     [Fact]
+    public async Task TranscribesAMemoRecordedAtAnotherRate()
+    {
+        string path = Path.Combine(Path.GetTempPath(), $"toolbox-memo-test-{Guid.NewGuid():N}.wav");
+        try
+        {
+            LoopAudio memo = (await LocalSpeech.ReadMemoAsync(Path.Combine(AppContext.BaseDirectory, "starter", "margin-notes-demo.wav"), CancellationToken.None)).Mono(22050);
+            File.WriteAllBytes(path, memo.Clip(0, memo.Frames, 1));
+            string transcript = await LocalSpeech.TranscribeAsync("/usr/share/pocketsphinx/model/en-us", path);
+            Assert.Contains("bridge", transcript.Split('\n')[0]);
+            Assert.StartsWith("i wonder", transcript.Split('\n')[1]);
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
     public async Task VoiceMemosRefuseIncompleteAndSilentAudio()
     {
         string path = Path.Combine(Path.GetTempPath(), $"toolbox-memo-test-{Guid.NewGuid():N}.wav");
