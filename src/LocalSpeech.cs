@@ -5,13 +5,13 @@ namespace Toolbox.Core;
 /// <summary>Turns a spoken memo into a transcript with Debian's pocketsphinx, one line per utterance.</summary>
 public static class LocalSpeech
 {
-	public const int ModelRate = 16_000;
+	const int ModelRate = 16_000;
 
 	public static async Task<LoopAudio> ReadMemoAsync(string path, CancellationToken token)
 	{
 		var memo = await Task.Run(() => LoopAudio.Read(path), token);
 		if (memo.Measure(0, memo.Frames).Peak < 0.002)
-			throw new InvalidDataException("The memo is silent. Record it again closer to the microphone.");
+			throw new InvalidDataException("The memo is silent.");
 		return memo;
 	}
 
