@@ -126,16 +126,17 @@ public sealed class LoopAudio(int rate, int channels, float[] samples)
     /// </summary>
     public LoopAudio Mono(int targetRate)
     {
+        double[] mono = new double[Frames];
+        for (int frame = 0; frame < mono.Length; frame++)
+            mono[frame] = Enumerable.Range(frame * channels, channels).Average(index => samples[index]);
         float[] result = new float[(int)((long)Frames * targetRate / rate)];
         for (int i = 0; i < result.Length; i++)
         {
             double position = (double)i * rate / targetRate;
             int frame = (int)position;
-            double current = Average(frame), next = frame + 1 < Frames ? Average(frame + 1) : current;
-            result[i] = (float)(current + (next - current) * (position - frame));
+            double next = frame + 1 < mono.Length ? mono[frame + 1] : mono[frame];
+            result[i] = (float)(mono[frame] + (next - mono[frame]) * (position - frame));
         }
         return new LoopAudio(targetRate, 1, result);
-
-        double Average(int frame) => Enumerable.Range(frame * channels, channels).Average(index => samples[index]);
     }
 }

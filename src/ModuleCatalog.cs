@@ -45,13 +45,18 @@ public sealed partial class ModuleCatalog(string root, string publisherKey)
 		LocalJson.Write(PackagePath(manifest.Id), package);
 	}
 
-	public ModuleManifest? Installed(string id) => File.Exists(PackagePath(id)) ? Verify(ReadPackage(PackagePath(id))) : null;
+	public ModuleManifest? Installed(string id)
+	{
+		var path = PackagePath(id);
+		return File.Exists(path) ? Verify(ReadPackage(path)) : null;
+	}
 
 	public void Uninstall(string id)
 	{
-		if (!File.Exists(PackagePath(id)))
+		var path = PackagePath(id);
+		if (!File.Exists(path))
 			throw new InvalidOperationException($"{id} is not installed.");
-		File.Delete(PackagePath(id));
+		File.Delete(path);
 	}
 
 	private string PackagePath(string id) => ModuleId().IsMatch(id) ? Path.Combine(root, id + ".toolboxmodule") : throw new ArgumentException("A module id holds only lowercase letters, digits and hyphens.");
