@@ -188,7 +188,7 @@ public sealed class FileJobs
     }
     private static string VolumeRoot(string path)
     {
-        if (!OperatingSystem.IsMacOS()) { return Path.GetPathRoot(path)!; }
+        if (OperatingSystem.IsWindows()) { return Path.GetPathRoot(path)!; }
         // The longest matching mount name wins, so a nested mount is chosen over the root volume.
         DriveInfo? drive = DriveInfo.GetDrives().Where(drive => drive.Name == "/" || path.Equals(Path.TrimEndingDirectorySeparator(drive.Name), PathComparison) ||
             path.StartsWith(Path.TrimEndingDirectorySeparator(drive.Name) + Path.DirectorySeparatorChar, PathComparison)).OrderByDescending(drive => drive.Name.Length).FirstOrDefault();

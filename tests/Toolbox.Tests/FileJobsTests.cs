@@ -40,6 +40,8 @@ public sealed class FileJobsTests : IDisposable
         Assert.Equal(["Ready", "Blocked", "Blocked", "Blocked"], rows.Select(row => row.State));
         Assert.Equal(["Destination is already in this batch.", "The destination already exists.", "A fully qualified local path is required."], rows.Skip(1).Select(row => row.Detail));
         Assert.Equal("Blocked", Assert.Single(jobs.Preview([new(first, Path.Combine(folder, "x.txt"), "Name clash.")])).State);
+        // /dev/shm is a mount of its own on Linux, so a move there would be a copy and delete.
+        if (OperatingSystem.IsLinux()) { Assert.Equal("The destination must be on the same volume.", Assert.Single(jobs.Preview([new(first, "/dev/shm/toolbox-moved.txt")])).Detail); }
     }
 
     [Fact]
