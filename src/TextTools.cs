@@ -16,7 +16,8 @@ public static partial class TextTools
 			if (actionText.Length == 0)
 				continue;
 			// An owner is one or two letter-led words after "owner=", and must be followed by
-			// "due=", a ";" or ",", or the end of the text; otherwise the item has no owner.
+			// "due=" (spaces allowed around "="), a ";" or ",", or the end of the text; otherwise the
+			// item has no owner.
 			var owner = ExplicitOwner().Match(actionText) is { Success: true } owned ? owned.Groups["owner"].Value : null;
 			var dueMatch = ExplicitDate().Match(actionText);
 			// A due value that has the right shape but is not a real date, such as 2024-02-30,
@@ -40,7 +41,7 @@ public static partial class TextTools
 	public static string Clean(string text) => string.Join('\n', text.Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n').Split('\n').Select(line => HorizontalWhitespace().Replace(line.Trim(), " ")));
 	[GeneratedRegex(@"^(?:(?:[-*]\s*)?\[\s\]|(?:[-*]\s*)?(?:todo|action(?: item)?)\s*:)\s*(?<action>.+)$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
 	private static partial Regex ExplicitAction();
-	[GeneratedRegex(@"(?:^|\s)owner\s*=\s*(?<owner>\p{L}[\p{L}\p{M}'-]*(?: \p{L}[\p{L}\p{M}'-]*)?)(?=\s+due=|\s*[;,]|\s*$)", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
+	[GeneratedRegex(@"(?:^|\s)owner\s*=\s*(?<owner>\p{L}[\p{L}\p{M}'-]*(?: \p{L}[\p{L}\p{M}'-]*)?)(?=\s+due\s*=|\s*[;,]|\s*$)", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
 	private static partial Regex ExplicitOwner();
 	[GeneratedRegex(@"(?:^|\s)due\s*=\s*(?<date>\d{4}-\d{2}-\d{2})(?=\s|$)", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
 	private static partial Regex ExplicitDate();

@@ -48,6 +48,7 @@ public sealed class TextModuleTests
         Assert.Equal(2, actions.Count);
         Assert.Equal(("Ana Lima", "2025-03-14"), (actions[0].Owner, actions[0].Due));
         Assert.Equal((null, null), (actions[1].Owner, actions[1].Due));
+        Assert.Equal(("Bo", "2025-04-01"), TextTools.ExtractActions("TODO: call owner=Bo due = 2025-04-01").Select(item => (item.Owner, item.Due)).Single());
         Assert.True(TextTools.HasSupportedEvidence(text, actions[1]));
         Assert.False(TextTools.HasSupportedEvidence(text, actions[1] with { Evidence = "TODO: book a room" }));
         Assert.False(TextTools.HasSupportedEvidence(text, actions[1] with { Evidence = " " }));
