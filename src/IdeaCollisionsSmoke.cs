@@ -8,9 +8,10 @@ public static class IdeaCollisionsSmoke
     {
         var textCleaner = ModuleCatalog.ReadPackage(Path.Combine(starterRoot, "text-cleaner.toolboxmodule"));
         var baseline = catalog.Verify(textCleaner);
-        // text-cleaner is installed only when absent, so its version can serve as the baseline for
+        // text-cleaner is installed only when absent; the version it then has is the baseline for
         // the removal check.
         if (catalog.Installed("text-cleaner") is null) catalog.Install(textCleaner, baseline.Capabilities.ToHashSet(StringComparer.Ordinal));
+        var baselineVersion = catalog.Installed("text-cleaner")?.Version;
         // Starting uninstalled means the uninstall below never removes a copy that was there
         // before the test.
         if (catalog.Installed("idea-collisions") is not null) throw new InvalidOperationException("The Idea Collisions smoke test requires it to start uninstalled.");
@@ -28,6 +29,6 @@ public static class IdeaCollisionsSmoke
         // second-side sentence.
         if (report.Connections.Count != 2 || report.Connections.Any(item => item.SharedTerms.Count < 2 || !sides[0].Contains(item.First.Text, StringComparison.Ordinal) || !sides[1].Contains(item.Second.Text, StringComparison.Ordinal)) || report.Connections[0].Second.Text != "Most people reach for a phone the moment the street goes quiet.") throw new InvalidDataException("Idea Collisions returned a connection without exact quotes from both passages.");
         catalog.Uninstall("idea-collisions");
-        if (catalog.Installed("idea-collisions") is not null || catalog.Installed("text-cleaner")?.Version != baseline.Version) throw new InvalidOperationException("Idea Collisions removal changed another module or left itself installed.");
+        if (catalog.Installed("idea-collisions") is not null || catalog.Installed("text-cleaner")?.Version != baselineVersion) throw new InvalidOperationException("Idea Collisions removal changed another module or left itself installed.");
     }
 }

@@ -240,6 +240,7 @@ public static class MemoryCheckSmoke
         var baseManifest = catalog.Verify(baseModule);
         if (catalog.Installed("text-cleaner") is null)
             catalog.Install(baseModule, baseManifest.Capabilities.ToHashSet(StringComparer.Ordinal));
+        var baseVersion = catalog.Installed("text-cleaner")?.Version;
         if (catalog.Installed("memory-check") is not null)
             throw new InvalidOperationException("The Memory Check smoke test requires it to start uninstalled.");
         var package = ModuleCatalog.ReadPackage(Path.Combine(starterRoot, "memory-check.toolboxmodule"));
@@ -260,7 +261,7 @@ public static class MemoryCheckSmoke
         catalog.Uninstall("memory-check");
         // Uninstall must leave the prerequisite at the same version it had after install.
         if (catalog.Installed("memory-check") is not null
-            || catalog.Installed("text-cleaner")?.Version != baseManifest.Version)
+            || catalog.Installed("text-cleaner")?.Version != baseVersion)
             throw new InvalidOperationException("Memory Check removal changed another module or left itself installed.");
     }
 }
