@@ -35,14 +35,15 @@ public sealed partial class ModuleCatalog(string root, string publisherKey)
 		return manifest;
 	}
 
-	/// <summary>Installs only when every capability the manifest asks for was granted; a later version replaces an earlier one.</summary>
-	public void Install(SignedPackage package, IReadOnlySet<string> granted)
+	/// <summary>Installs only when every capability the manifest asks for was granted, and returns the verified manifest; a later version replaces an earlier one.</summary>
+	public ModuleManifest Install(SignedPackage package, IReadOnlySet<string> granted)
 	{
 		var manifest = Verify(package);
 		var missing = manifest.Capabilities.Where(capability => !granted.Contains(capability)).ToArray();
 		if (missing.Length > 0)
 			throw new InvalidOperationException($"{manifest.Name} needs these capabilities granted: {string.Join(", ", missing)}.");
 		LocalJson.Write(PackagePath(manifest.Id), package);
+		return manifest;
 	}
 
 	public ModuleManifest? Installed(string id)

@@ -27,8 +27,7 @@ try
     {
         case "install" when args.Length >= 2:
             SignedPackage package = ModuleCatalog.ReadPackage(args[1]);
-            catalog.Install(package, args[2..].ToHashSet(StringComparer.Ordinal));
-            ModuleManifest manifest = catalog.Verify(package);
+            ModuleManifest manifest = catalog.Install(package, args[2..].ToHashSet(StringComparer.Ordinal));
             Console.WriteLine($"Installed {manifest.Name} {manifest.Version} · capabilities: {string.Join(", ", manifest.Capabilities)}");
             return 0;
         case "uninstall" when args.Length == 2:
