@@ -39,7 +39,7 @@ public static class AudioModules
         double previous = 0;
         for (int start = 0; start + step <= audio.Frames; start += step)
         {
-            double energy = audio.Measure(start, step).Item1;
+            double energy = audio.Measure(start, step).Rms;
             if (energy > Math.Max(0.006, rms * 0.25) && energy > previous * 1.9 &&
                 (attacks.Count == 0 || start - attacks[^1] >= audio.Rate / 5))
                 attacks.Add(start);
@@ -89,12 +89,12 @@ public static class AudioModules
         int shared = Math.Min(a.Frames - startA, b.Frames - startB);
         var levelA = a.Measure(startA, shared);
         var levelB = b.Measure(startB, shared);
-        if (Math.Max(levelA.Item1, levelB.Item1) < 0.001) throw new InvalidDataException("Both bounces are nearly silent.");
+        if (Math.Max(levelA.Rms, levelB.Rms) < 0.001) throw new InvalidDataException("Both bounces are nearly silent.");
         // Loudness is matched only when both sides are audible. Each gain is capped at 1, so the
         // louder bounce is turned down and the quieter one is never boosted.
-        bool matched = levelA.Item1 > 0.001 && levelB.Item1 > 0.001;
-        double gainA = matched ? Math.Min(1, levelB.Item1 / levelA.Item1) : 1;
-        double gainB = matched ? Math.Min(1, levelA.Item1 / levelB.Item1) : 1;
+        bool matched = levelA.Rms > 0.001 && levelB.Rms > 0.001;
+        double gainA = matched ? Math.Min(1, levelB.Rms / levelA.Rms) : 1;
+        double gainB = matched ? Math.Min(1, levelA.Rms / levelB.Rms) : 1;
         int windowFrames = (int)(a.Rate * Window);
         List<AudioDifference> regions = new();
         // Walks half-second windows and keeps a trailing piece only if it is over half a window.
@@ -104,9 +104,9 @@ public static class AudioModules
             int length = Math.Min(windowFrames, shared - position);
             var partA = a.Measure(startA + position, length);
             var partB = b.Measure(startB + position, length);
-            if (Math.Max(partA.Item1, partB.Item1) < 0.004) continue;
-            double level = Db(Math.Max(partB.Item1 * gainB, 0.0001) / Math.Max(partA.Item1 * gainA, 0.0001));
-            double tone = Db(Math.Max(partB.Item2, 0.0001) / Math.Max(partA.Item2, 0.0001));
+            if (Math.Max(partA.Rms, partB.Rms) < 0.004) continue;
+            double level = Db(Math.Max(partB.Rms * gainB, 0.0001) / Math.Max(partA.Rms * gainA, 0.0001));
+            double tone = Db(Math.Max(partB.Brightness, 0.0001) / Math.Max(partA.Brightness, 0.0001));
             if (Math.Abs(level) < 2 && Math.Abs(tone) < 1.8) continue;
             AudioDifference region = new((double)(startA + position) / a.Rate, (double)(startA + position + length) / a.Rate, level, tone);
             // Adjacent windows merge into one span that keeps the stronger window's readings. The
@@ -126,7 +126,7 @@ public static class AudioModules
         AudioPreview[] previews = strongest.Select(region => PreviewAt((int)Math.Round(region.Start * a.Rate))).ToArray();
         AudioPreview first = previews.FirstOrDefault() ?? PreviewAt(startA);
         string summary = string.Create(CultureInfo.InvariantCulture,
-            $"B offset {offset * 1000d / a.Rate:+0;-0;0} ms · B RMS {Db(Math.Max(levelB.Item1, 0.0001) / Math.Max(levelA.Item1, 0.0001)):+0.0;-0.0;0.0} dB relative to A\nOverlap {(double)shared / a.Rate:F2} s · A {a.Seconds:F2} s / B {b.Seconds:F2} s");
+            $"B offset {offset * 1000d / a.Rate:+0;-0;0} ms · B RMS {Db(Math.Max(levelB.Rms, 0.0001) / Math.Max(levelA.Rms, 0.0001)):+0.0;-0.0;0.0} dB relative to A\nOverlap {(double)shared / a.Rate:F2} s · A {a.Seconds:F2} s / B {b.Seconds:F2} s");
         return new AudioReport(
             summary + (strongest.Length == 0
                 ? "\nNo strong level or brightness changes in the overlap.\n" + first.Location
@@ -155,8 +155,8 @@ public static class AudioModules
     {
         int count = Math.Min(Math.Min(a.Frames, b.Frames) / step, 1200);
         int range = Math.Min(30, count / 5);
-        double[] envelopeA = Enumerable.Range(0, count).Select(i => a.Measure(i * step, step).Item1).ToArray();
-        double[] envelopeB = Enumerable.Range(0, count).Select(i => b.Measure(i * step, step).Item1).ToArray();
+        double[] envelopeA = Enumerable.Range(0, count).Select(i => a.Measure(i * step, step).Rms).ToArray();
+        double[] envelopeB = Enumerable.Range(0, count).Select(i => b.Measure(i * step, step).Rms).ToArray();
         double best = double.NegativeInfinity;
         int bestLag = 0;
         for (int lag = -range; lag <= range; lag++)
