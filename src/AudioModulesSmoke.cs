@@ -1,5 +1,3 @@
-using System.Linq;
-
 namespace Toolbox.Core;
 
 public static class AudioModulesSmoke

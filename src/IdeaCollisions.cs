@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using System.IO;
 
 namespace Toolbox.Core;
 

@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace Toolbox.Core;
 
 public static class IdeaCollisionsSmoke

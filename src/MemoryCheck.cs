@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using Toolbox.Core;
 
 namespace Toolbox.Core;
 

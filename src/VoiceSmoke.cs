@@ -1,5 +1,3 @@
-using System.IO;
-using System.Linq;
 namespace Toolbox.Core;
 /// <summary>Exercises the voice module flows with an installed model and catalogue state.</summary>
 public static class VoiceSmoke
