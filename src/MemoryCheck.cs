@@ -240,26 +240,26 @@ public static class MemoryCheckSmoke
         if (catalog.Installed("text-cleaner") is null)
             catalog.Install(baseModule, baseManifest.Capabilities.ToHashSet(StringComparer.Ordinal));
         var baseVersion = catalog.Installed("text-cleaner")?.Version;
-        if (catalog.Installed("memory-check") is not null)
+        if (catalog.Installed(MemoryCheck.ModuleId) is not null)
             throw new InvalidOperationException("The Memory Check smoke test requires it to start uninstalled.");
-        var package = ModuleCatalog.ReadPackage(Path.Combine(starterRoot, "memory-check.toolboxmodule"));
+        var package = ModuleCatalog.ReadPackage(Path.Combine(starterRoot, MemoryCheck.ModuleId + ".toolboxmodule"));
         var manifest = catalog.Verify(package);
         catalog.Install(package, manifest.Capabilities.ToHashSet(StringComparer.Ordinal));
-        if (catalog.Installed("memory-check")?.Version != manifest.Version)
+        if (catalog.Installed(MemoryCheck.ModuleId)?.Version != manifest.Version)
             throw new InvalidOperationException("Memory Check did not install.");
-        var demo = File.ReadAllText(Path.Combine(starterRoot, "memory-check-demo.txt"));
+        var demo = File.ReadAllText(Path.Combine(starterRoot, MemoryCheck.DemoFile));
         // Takes the text after the first marker so evidence can be checked as a literal substring
         // of the note.
         var note = demo.Split(MemoryCheck.Marker)[1];
         var report = MemoryCheck.Run(demo);
         if (!report.Judgments.Select(item => item.Verdict)
-                .SequenceEqual(["grounded", "contradicted", "uncertain"])
+                .SequenceEqual([MemoryCheck.Grounded, MemoryCheck.Contradicted, MemoryCheck.Uncertain])
             || report.Judgments.Any(item => item.Evidence is null || !note.Contains(item.Evidence.Text, StringComparison.Ordinal))
             || report.Missing.Select(item => item.Line).SingleOrDefault() != 8)
             throw new InvalidDataException("Memory Check returned a judgment without an exact source excerpt.");
-        catalog.Uninstall("memory-check");
+        catalog.Uninstall(MemoryCheck.ModuleId);
         // Uninstall must leave the prerequisite at the same version it had after install.
-        if (catalog.Installed("memory-check") is not null
+        if (catalog.Installed(MemoryCheck.ModuleId) is not null
             || catalog.Installed("text-cleaner")?.Version != baseVersion)
             throw new InvalidOperationException("Memory Check removal changed another module or left itself installed.");
     }

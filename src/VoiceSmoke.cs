@@ -34,7 +34,7 @@ public static class VoiceSmoke
 			await ExpectRejectedAsync("silent");
 		}
 		finally { File.Delete(invalid); }
-		var memo = await TranscribeDemoAsync("margin-notes");
+		var memo = await TranscribeDemoAsync(VoiceNotes.MarginId);
 		var journal = VoiceNotes.Draft(VoiceNotes.MarginId, memo);
 		Check(journal.Contains("## Observations", StringComparison.Ordinal) && journal.Contains("## Questions\n-", StringComparison.Ordinal)
 			&& journal.Contains("bridge", StringComparison.OrdinalIgnoreCase), $"Margin Notes journal: {journal}");
@@ -42,7 +42,7 @@ public static class VoiceSmoke
 		// Removing Margin Notes must leave Bug Interview installed, which shows the uninstall
 		// affects one module only.
 		Check(catalog.Installed(VoiceNotes.MarginId) is null && catalog.Installed(VoiceNotes.BugId) is not null, "Margin Notes failed to uninstall independently.");
-		var bug = await TranscribeDemoAsync("bug-interview");
+		var bug = await TranscribeDemoAsync(VoiceNotes.BugId);
 		var report = VoiceNotes.Draft(VoiceNotes.BugId, bug);
 		// The demo bug memo is expected to give at least two steps, observed and expected bullets,
 		// and no environment, so the follow-up asks for version and OS.
