@@ -18,15 +18,15 @@ public static partial class IdeaCollisions
     {
         if (source.Length > InputLimit) throw new ArgumentException($"Choose up to {InputLimit:N0} characters.");
         var (first, second) = Split(source);
-        var firstTerms = first.Select(q => (q, terms: Terms(q.Text))).ToArray();
-        var secondTerms = second.Select(q => (q, terms: Terms(q.Text))).ToArray();
+        var firstTerms = first.Select(quote => (quote, terms: Terms(quote.Text))).ToArray();
+        var secondTerms = second.Select(quote => (quote, terms: Terms(quote.Text))).ToArray();
         // Every first-side sentence is paired with every second-side one, so up to 400 × 400 =
         // 160,000 pairs; ties on shared-term count fall back to line order on each side.
         var ranked = firstTerms.SelectMany(a => secondTerms, (a, b) => (a, b))
-            .Select(a => (a.a, a.b, shared: a.a.terms.Where(a.b.terms.Contains).Order(StringComparer.Ordinal).ToArray()))
-            .Where(a => a.shared.Length != 0)
-            .OrderByDescending(a => a.shared.Length).ThenBy(a => a.a.q.Line).ThenBy(a => a.b.q.Line)
-            .Select(a => new IdeaCollision(a.a.q, a.b.q, a.shared)).ToArray();
+            .Select(pair => (pair.a, pair.b, shared: pair.a.terms.Where(pair.b.terms.Contains).Order(StringComparer.Ordinal).ToArray()))
+            .Where(pair => pair.shared.Length != 0)
+            .OrderByDescending(pair => pair.shared.Length).ThenBy(pair => pair.a.quote.Line).ThenBy(pair => pair.b.quote.Line)
+            .Select(pair => new IdeaCollision(pair.a.quote, pair.b.quote, pair.shared)).ToArray();
         var connections = new List<IdeaCollision>();
         var used = new HashSet<string>(StringComparer.Ordinal);
         // Strong links are taken greedily from the ranked list, so a sentence already used on
