@@ -181,7 +181,7 @@ public sealed class FileJobs
             if (!path.Equals(link, StringComparison.Ordinal) && !path.StartsWith(link + "/", StringComparison.Ordinal)) { continue; }
             // The /private prefix is added only when the link really points there, so both
             // spellings of a path compare as the same volume.
-            string targetPath = "/private" + link; if (new DirectoryInfo(link).ResolveLinkTarget(false)?.FullName != targetPath) { continue; }
+            if (new DirectoryInfo(link).ResolveLinkTarget(false)?.FullName != "/private" + link) { continue; }
             return "/private" + path;
         }
         return path;
@@ -208,8 +208,7 @@ public sealed class FileJobs
         string hash = Convert.ToHexString(SHA256.HashData(stream)); long size = stream.Length;
         // Size, write time and content hash together identify the file; any change in one means
         // the file changed.
-        DateTime timestamp = File.GetLastWriteTimeUtc(file);
-        return new(size, timestamp.Ticks, hash);
+        return new(size, File.GetLastWriteTimeUtc(file).Ticks, hash);
     }
     private static bool CanReport(Exception error) => error is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException;
     private FileReceipt Read(string id)
