@@ -5,7 +5,25 @@ using System.Text.RegularExpressions;
 namespace Toolbox.Core;
 
 /// <summary>A Base64 payload and its Base64 RSA signature (PKCS#1 v1.5, SHA-256) over the raw payload bytes.</summary>
-public sealed record SignedPackage(string Payload, string Signature);
+public sealed record SignedPackage(string Payload, string Signature)
+{
+	/// <summary>
+	/// Returns the payload bytes once the Base64 strings are within their caps (64 KiB of payload
+	/// text, 1 KiB of signature text) and the signature verifies with the PEM key.
+	/// </summary>
+	public byte[] VerifiedPayload(string publicKey, string malformed, string forged)
+	{
+		if (Payload is null || Signature is null || Payload.Length > 64 * 1024 || Signature.Length > 1024)
+			throw new InvalidDataException(malformed);
+		var payload = Convert.FromBase64String(Payload);
+		var signature = Convert.FromBase64String(Signature);
+		using var rsa = RSA.Create();
+		rsa.ImportFromPem(publicKey);
+		if (!rsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
+			throw new InvalidDataException(forged);
+		return payload;
+	}
+}
 public sealed record ModuleManifest(string Id, string Name, string Version, string[] Capabilities);
 
 /// <summary>Installed modules, each stored as root/{id}.toolboxmodule and verified again whenever it is read.</summary>
@@ -19,14 +37,7 @@ public sealed partial class ModuleCatalog(string root, string publisherKey)
 	/// </summary>
 	public ModuleManifest Verify(SignedPackage package)
 	{
-		if (package.Payload is null || package.Signature is null || package.Payload.Length > 64 * 1024 || package.Signature.Length > 1024)
-			throw new InvalidDataException("The module package is malformed.");
-		var payload = Convert.FromBase64String(package.Payload);
-		var signature = Convert.FromBase64String(package.Signature);
-		using var rsa = RSA.Create();
-		rsa.ImportFromPem(publisherKey);
-		if (!rsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
-			throw new InvalidDataException("The module package signature is invalid.");
+		var payload = package.VerifiedPayload(publisherKey, "The module package is malformed.", "The module package signature is invalid.");
 		var manifest = JsonSerializer.Deserialize<ModuleManifest>(payload, LocalJson.Options);
 		// The id becomes a file name, so it is limited to lowercase letters, digits and hyphens.
 		if (manifest is null || manifest.Id is null || !ModuleId().IsMatch(manifest.Id) || string.IsNullOrWhiteSpace(manifest.Name)

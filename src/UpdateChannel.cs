@@ -27,14 +27,7 @@ public sealed class UpdateVerifier(UpdateChannel channel)
 	{
 		// The caps (64 KiB of payload text, 1 KiB of signature text) are applied to the Base64
 		// strings before decoding.
-		if (metadata.Payload is null || metadata.Signature is null || metadata.Payload.Length > 64 * 1024 || metadata.Signature.Length > 1024)
-			throw new InvalidDataException("Update metadata is malformed.");
-		var payload = Convert.FromBase64String(metadata.Payload);
-		var signature = Convert.FromBase64String(metadata.Signature);
-		using var rsa = RSA.Create();
-		rsa.ImportFromPem(channel.VerificationKey);
-		if (!rsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
-			throw new InvalidDataException("Update metadata signature is invalid.");
+		var payload = metadata.VerifiedPayload(channel.VerificationKey, "Update metadata is malformed.", "Update metadata signature is invalid.");
 		var release = JsonSerializer.Deserialize<UpdateRelease>(payload, LocalJson.Options);
 		// The hash must be exactly 64 hex digits, matching the 32-byte SHA-256 output that
 		// MatchesInstaller compares against.
